@@ -2,6 +2,8 @@ using System;
 using System.Windows.Forms;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
+[assembly: BootstrapperApplication(typeof(FendaDex.QuaratiaInstaller))]
+
 namespace FendaDex
 {
     public class QuaratiaInstaller : BootstrapperApplication

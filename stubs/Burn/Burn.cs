@@ -1,5 +1,5 @@
-// Stand-in for Burn, WiX's native Windows bundle engine: it creates the bootstrapper application, runs the engine
-// calls it makes on its own thread, in order, and keeps the installed packages of Bundle.txt in installed.txt.
+// Stand-in for Burn, WiX's bundle engine: runs the application's engine calls in order on its own thread and
+// keeps the bundle's installed packages in installed.txt.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -14,9 +14,8 @@ using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
 class Burn : RealProxy
 {
-    static readonly string[] Bundle = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bundle.txt"));
-    static readonly string[] Packages = Bundle.Skip(1).ToArray();
-    readonly Dictionary<string, string> variables = new Dictionary<string, string> { ["WixBundleName"] = Bundle[0] };
+    static readonly string[] Packages = { "QuaratiaRpMsi" };
+    readonly Dictionary<string, string> variables = new Dictionary<string, string> { ["WixBundleName"] = "Quaratia RP 10" };
     readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
     IBootstrapperApplication application;
     LaunchAction plannedAction;
@@ -62,7 +61,7 @@ class Burn : RealProxy
                 args[2] = value.Length - 1;
                 break;
             case "Detect":
-                // Waits for the Application.Run that the application's Application.Exit ends.
+                // Waits for the Application.Run that Application.Exit ends.
                 EventHandler idle = null;
                 idle = (sender, e) => { Application.Idle -= idle; queue.Add(Detect); };
                 Application.Idle += idle;

@@ -1,9 +1,8 @@
-/* Stand-in for shell32's CommandLineToArgvW and kernel32's LocalFree, which BootstrapperCore's
-   Command.GetCommandLineArgs calls; Mono loads it as libshell32.so beside Burn.exe. */
+/* Stand-in for shell32's CommandLineToArgvW and kernel32's LocalFree; Mono loads it as libshell32.so. */
 #include <stdint.h>
 #include <stdlib.h>
 
-/* Splits at spaces outside double quotes, drops the quotes; pointers and strings come in one block. */
+/* Splits at spaces outside double quotes; pointers and strings share one block. */
 uint16_t **CommandLineToArgvW(const uint16_t *line, int *count)
 {
     size_t length = 0;

@@ -26,9 +26,9 @@ class Burn : RealProxy
     static int Main(string[] args)
     {
         object command = new Command();
-        SetField(command, "action", args.Contains("-uninstall") ? LaunchAction.Uninstall : LaunchAction.Install);
+        SetField(command, "action", args.Contains("-uninstall") ? LaunchAction.Uninstall : args.Contains("-repair") ? LaunchAction.Repair : LaunchAction.Install);
         SetField(command, "display", args.Contains("-quiet") ? Display.None : args.Contains("-passive") ? Display.Passive : Display.Full);
-        SetField(command, "wzCommandLine", string.Join(" ", args.Except(new[] { "-quiet", "-passive", "-uninstall" }).Select(arg => $"\"{arg}\"")));
+        SetField(command, "wzCommandLine", string.Join(" ", args.Except(new[] { "-quiet", "-passive", "-uninstall", "-repair" }).Select(arg => $"\"{arg}\"")));
         var unboxed = (Command)command;
         var burn = new Burn();
         burn.application = new BootstrapperApplicationFactory().Create((IBootstrapperEngine)burn.GetTransparentProxy(), ref unboxed);
@@ -86,7 +86,9 @@ class Burn : RealProxy
     void Apply()
     {
         var installed = Installed().Except(Packages);
-        File.WriteAllLines("installed.txt", plannedAction == LaunchAction.Install ? installed.Concat(Packages) : installed);
-        application.OnApplyComplete(0, ApplyRestart.None);
+        var status = 0;
+        try { File.WriteAllLines("installed.txt", plannedAction == LaunchAction.Uninstall ? installed : installed.Concat(Packages)); }
+        catch (Exception e) { status = e.HResult; }
+        application.OnApplyComplete(status, ApplyRestart.None);
     }
 }

@@ -11,6 +11,7 @@ namespace FendaDex
 
         private string RpMsiPackageId = "QuaratiaRpMsi";
         private LaunchAction PlanAction;
+        private int Status;
 
         private string ProductName => Engine.StringVariables["WixBundleName"];
 
@@ -29,7 +30,7 @@ namespace FendaDex
             Engine.Detect();
             Application.Run();
             LogV("Quit 3...");
-            Engine.Quit(0);
+            Engine.Quit(Status);
         }
 
         private void LogV(string message, params string[] args)
@@ -88,10 +89,15 @@ namespace FendaDex
 
             if (e.PackageId == RpMsiPackageId)
             {
-                if (e.State == PackageState.Absent)
+                if (e.State == PackageState.Absent && Command.Action != LaunchAction.Uninstall)
                 {
                     LogV($"Plan install ...");
                     PlanAction = LaunchAction.Install;
+                }
+                else if (e.State == PackageState.Present && Command.Action == LaunchAction.Repair)
+                {
+                    LogV($"Plan repair ...");
+                    PlanAction = LaunchAction.Repair;
                 }
                 else if (e.State == PackageState.Present)
                 {
@@ -145,12 +151,18 @@ namespace FendaDex
                 LogV("Apply ...");
                 Engine.Apply(IntPtr.Zero);
             }
+            else
+            {
+                Status = args.Status;
+                Application.Exit();
+            }
         }
 
         protected override void OnApplyComplete(ApplyCompleteEventArgs args)
         {
             LogV("Apply Complete ...");
             base.OnApplyComplete(args);
+            Status = args.Status;
             Application.Exit();
         }
     }

@@ -101,16 +101,16 @@ namespace FendaDex
                 }
                 else if (e.State == PackageState.Present)
                 {
-                    var IsUnstallOk = true;
+                    var isUninstallOk = true;
 
                     if (Command.Display == Display.Full)
                     {
                         var res = MessageBox.Show($"Are you sure you want to uninstall {ProductName}?", "Uninstall", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        IsUnstallOk = res == DialogResult.Yes;
+                        isUninstallOk = res == DialogResult.Yes;
                     }
 
 
-                    if (IsUnstallOk)
+                    if (isUninstallOk)
                     {
                         LogV($"Plan uninstall A ...");
                         PlanAction = LaunchAction.Uninstall;

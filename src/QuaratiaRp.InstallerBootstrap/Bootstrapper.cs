@@ -48,8 +48,7 @@ namespace FendaDex
                     "LaunchQuaratiaRp"
                 };
 
-            var allArgs = Command.GetCommandLineArgs();
-            foreach (string arg in allArgs)
+            foreach (string arg in Command.GetCommandLineArgs())
             {
                 foreach (string keyToLookup in keysToLookup)
                 {
@@ -105,8 +104,7 @@ namespace FendaDex
 
                     if (Command.Display == Display.Full)
                     {
-                        var res = MessageBox.Show($"Are you sure you want to uninstall {ProductName}?", "Uninstall", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        isUninstallOk = res == DialogResult.Yes;
+                        isUninstallOk = MessageBox.Show($"Are you sure you want to uninstall {ProductName}?", "Uninstall", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
                     }
 
 
